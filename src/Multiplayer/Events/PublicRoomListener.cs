@@ -1,0 +1,7 @@
+using System.Collections;
+using SmartFoxClientAPI.Data;
+
+namespace MelbeTix.Multiplayer.Events
+{
+    public delegate void PublicRoomVarsUpdate(Room room, IDictionary variables);
+}

@@ -1,0 +1,7 @@
+using System;
+
+namespace MelbeTix.Multiplayer
+{
+    [Serializable]
+    public delegate void MusePlayerEvent(MusePlayer player);
+}

@@ -1,0 +1,6 @@
+using System;
+namespace MelbeTix.Multiplayer
+{
+    [Serializable]
+	public delegate void VoidFunction();
+}
