@@ -14,6 +14,16 @@ public partial class MuseUserData : UserData {
 
     public MuseUserData(UserKey rawUser) : base(rawUser) {}
 
+    /// <summary>
+    /// The signed-in platform user, keyed in the Muse universe by its id.
+    /// </summary>
+    public MuseUserData(MuseUser user) : base(new UserKey(UserKey.MUSE_UNIVERSE_KEY, (ulong)user.Id)) {
+	backingUser = user;
+	PersonaName = user.PersonaName;
+	AvatarUrl = user.AvatarUrl;
+	IsLocalUser = true;
+    }
+
     public ArrayList Friends {
 	get {
 	    return backingUser.Friends;

@@ -291,6 +291,11 @@ namespace MelbeTix.Multiplayer
                         Log.Info ("Logged out!");
                 }
 
+                void OnJoinChannel (Room room)
+                {
+                        activeRooms [room.GetId ()] = room;
+                        muse.OnJoinChannel (room);
+                }
         
                 void OnLeaveChannel (int roomId)
                 {
@@ -350,6 +355,18 @@ namespace MelbeTix.Multiplayer
                         UpdatePing (elapsed);
                         // The smoothed ping, not the raw elapsed sample, is passed on as lag.
                         muse.Lag = this.ping;
+                }
+
+                void UpdatePing (int elapsed)
+                {
+                        // Averages the last 10 samples.
+                        pingSamples.Add (elapsed);
+                        if (pingSamples.Count > 10)
+                                pingSamples.RemoveAt (0);
+                        int total = 0;
+                        foreach (int sample in pingSamples)
+                                total += sample;
+                        ping = total / pingSamples.Count;
                 }
 
                 string RoomNameify (string channel)

@@ -10,8 +10,7 @@ namespace MelbeTix.Util
 	{
 		public InterpolatedFloat(float initial, float correctionSpeed)
 		{
-			// val is not seeded here, so it stays 0 until the first Update.
-			lastValue = nextValue = initial;
+			val = lastValue = nextValue = initial;
 			rateOfChange = 0;
 			this.correctionSpeed = correctionSpeed;
 			timeSinceData = 0f;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 
-using MuseKey;
 using MelbeTix.Util;
 
 namespace MelbeTix.Multiplayer.Events

@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Net;
 using System.Text;
-using MelbeTix.Var;
 using MelbeTix.Util;
 
 namespace MelbeTix.Multiplayer.Events
@@ -55,6 +54,14 @@ namespace MelbeTix.Multiplayer.Events
 		
 		
 		private ArrayList fields = new ArrayList();
+
+		/// <summary>
+		/// Action ids of the object view events, as SystemEvents numbers them.
+		/// </summary>
+		public const int Update = SystemEvents.UpdateViewAction;
+		public const int ConfirmUpdate = SystemEvents.ConfirmUpdateViewAction;
+		public const int Timer = SystemEvents.TimerAction;
+		public const int RequestIds = SystemEvents.RequestIdsAction;
 
 		public MuseEvent(int subject, int action):this(subject, action, Scope.Broadcast)
 		{
@@ -337,6 +344,24 @@ namespace MelbeTix.Multiplayer.Events
 			string res = string.Format("[MuseEvent({0}): {1} {2} {3} @{4} ({5})]", version, subjectId, actionId, eventScope, validTime, FieldsOneLine());
 			return res;
 		}
+		
+		public string FieldsOneLine()
+		{
+			return FieldsJoined(", ");
+		}
+		
+		public string FieldsToString()
+		{
+			return FieldsJoined(Environment.NewLine);
+		}
+		
+		private string FieldsJoined(string separator)
+		{
+			string[] lines = new string[fields.Count];
+			for(int i=0;i<fields.Count;i++)
+				lines[i] = fields[i].ToString();
+			return string.Join(separator, lines);
+		}
 		#endregion
 		
 		#region Encode
@@ -471,7 +496,11 @@ namespace MelbeTix.Multiplayer.Events
 		public enum Scope:byte
 		{
 			Server = 0,
-			Broadcast = 1
+			Broadcast = 1,
+			TO_SERVER = Server,
+			// Broadcast in the room; the owner takes the confirmation.
+			TO_ALL = Broadcast,
+			TO_OWNER = Broadcast
 		}
 		
 		internal abstract class Field {

@@ -245,7 +245,7 @@ public class MuseEventClient
 	/// </summary>
 	private void OnJsonResponse(LitJson.JsonData response)
 	{
-		if (response.Contains("action") && response["action"] != null) {
+		if (response.ContainsKey("action") && response["action"] != null) {
 			string action = response["action"].ToString();
 			switch(action) {
 			case "pubRooms":
@@ -440,10 +440,37 @@ public class MuseEventClient
 			gamePlayers[i] = ((LitJson.IJsonWrapper)game["p"]).GetInt();
 			gameSpectators[i] = ((LitJson.IJsonWrapper)game["s"]).GetInt();
 			gameMaxes[i] = ((LitJson.IJsonWrapper)game["max"]).GetInt();
+			
+			// Only rooms this client knows are handed on, with the player count as the user count.
+			SmartFoxClientAPI.Data.Room room = fox.GetRoomByName(gameIDs[i]);
+			if (room != null && onPublicRoomVarsUpdate != null) {
+				Hashtable vars = PublicVariables(game);
+				vars["_uc"] = gamePlayers[i];
+				onPublicRoomVarsUpdate(room, vars);
+			}
 		}
-		
-		if (onPublicRoomVarsUpdate != null)
-			onPublicRoomVarsUpdate(gameIDs, gamePlayers, gameSpectators, gameMaxes);		
+	}
+	
+	/// <summary>
+	/// The game's variables as MuseLobby.SetRoomState reads them: numbers as int, bools, strings.
+	/// </summary>
+	private static Hashtable PublicVariables(LitJson.JsonData game)
+	{
+		Hashtable vars = new Hashtable();
+		foreach(string key in game.Keys) {
+			LitJson.IJsonWrapper val = game[key];
+			if (val == null)
+				continue;
+			else if (val.IsBoolean)
+				vars[key] = val.GetBoolean();
+			else if (val.IsString)
+				vars[key] = val.GetString();
+			else if (val.IsInt)
+				vars[key] = val.GetInt();
+			else if (val.IsDouble)
+				vars[key] = (int)val.GetDouble();
+		}
+		return vars;
 	}
 	#endregion
 	

@@ -254,6 +254,18 @@ namespace MelbeTix.Multiplayer.Events
 			return null;
 		}
 		
+		void UpdateFields(MuseEvent update)
+		{
+			ArrayList fields = update.GetFields();
+			for(int i = 0; i < fields.Count; i++)
+			{
+				state.CopyFieldFrom(((MuseEvent.Field) fields[i]).id, update);
+			}
+			state.CopyFlagsFrom(update);
+
+			if(update.IsField(DestroyTimeField) && onDestroyed != null) onDestroyed(this);
+		}
+		
 		MuseEvent Confirm(int update)
 		{
 			MuseEvent confirm = new MuseEvent(Id, MuseEvent.ConfirmUpdate, MuseEvent.Scope.TO_OWNER);

@@ -62,7 +62,7 @@ namespace MelbeTix.Multiplayer.Events
 				ObjectView view = new ObjectView(nextId, type, owner, managedRoom);
 				nextId ++;
 				AddView(view);
-				if(lastBlockId <= nextId - IdRequestThreshold)
+				if(lastBlockId < nextId + IdRequestThreshold)
 				{
 					RequestIdBlock(IdBlockSize);
 				}

@@ -207,7 +207,7 @@ namespace MelbeTix.Multiplayer.Unity
 			{
 				client.serverName = newServer;
 				client.serverPort = newPort;
-				client.Disconnect();
+				client.BreakConnection();
 			}
 		}
 		void Awake()
@@ -438,6 +438,54 @@ namespace MelbeTix.Multiplayer.Unity
 					lobbies[room.GetId()] = new MuseLobby(room);
 				}
 				UpdateLobbyArray();
+			}
+		}
+		void OnRoomListUpdate(Hashtable rooms)
+		{
+			foreach(Room room in rooms.Values)
+			{ OnRoomAdded(room);
+			}
+		}
+		/// <summary>
+		/// Completes the join of the current lobby's room: the players already there, numbered with
+		/// the local player in the order they joined, then the lobby's state.
+		/// </summary>
+		void OnJoinLobby(Room room)
+		{
+			if(currentLobby == null || room.GetName() != currentLobby.channel)
+			{ return;
+			}
+			currentLobby.room = room;
+			lobbies[room.GetId()] = currentLobby;
+			UpdateLobbyArray();
+			SortedList joined = new SortedList();
+			foreach(User user in room.GetUserList().Values)
+			{ joined[user.GetPlayerIndex()] = user;
+			}
+			int number = 0;
+			foreach(User user in joined.Values)
+			{
+				MusePlayer player = localPlayer;
+				if(user.GetId() != localPlayer.UserId)
+				{
+					player = new MusePlayer(user);
+					player.SetUserState(user);
+					players[user.GetId()] = player;
+				}
+				player.playerNumber = ++number;
+			}
+			UpdatePlayerArray();
+			if(currentLobby.isNew && IsGameHost)
+			{ UpdateLobbyState();
+			}
+			else
+			{ currentLobby.InitializeState(room);
+			}
+			FinishJoin();
+			if(currentLobby.inGame)
+			{
+				StartCoroutine(OnStartGame());
+				lastGameStart = MuseEventClient.EstimatedServerTime;
 			}
 		}
 		void OnRoomDeleted(Room room)
@@ -900,12 +948,12 @@ namespace MelbeTix.Multiplayer.Unity
 			while(wait && localPlayer.playerNumber > 0)
 			{
 				yield return new WaitForSeconds(.25f);
-				wait = true;
+				wait = false;
 				for(int i = 0; i < playerArray.Length; i++)
 				{
 					MusePlayer p = playerArray[i];
 					if(p != null)
-					{ wait &= !p.HasLevel;
+					{ wait |= !p.HasLevel;
 					}
 				}
 			}

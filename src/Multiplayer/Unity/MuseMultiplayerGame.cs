@@ -9,9 +9,7 @@ using UnityEngine;
 namespace MelbeTix.Multiplayer.Unity {
 
     /// <summary>
-    /// Sorts lobbies by a weight, highest first: quick adds 1, private adds 2. The second lobby
-    /// only counts private when it is not quick, so a quick private lobby weighs 3 on the left but
-    /// 1 on the right.
+    /// Sorts lobbies by a weight, highest first: quick adds 1, private adds 2, on both sides alike.
     /// </summary>
     public class GameComparer : IComparer {
 	public int Compare (object lobby1, object lobby2) {
@@ -27,7 +25,8 @@ namespace MelbeTix.Multiplayer.Unity {
 	    int l2val = 0;
 	    if (l2.isQuick) {
 		l2val +=1;
-	    } else if (l2.isPrivate) {
+	    }
+	    if (l2.isPrivate) {
 		l2val += 2;
 	    }
 	    // Positive when lobby2 weighs more, which places lobby1 after it. Example: l1 quick (1),

@@ -1,6 +1,5 @@
 using MelbeTix;
 using MelbeTix.Multiplayer;
-using MelbeTix.Multiplayer.Client;
 using MelbeTix.Multiplayer.Events;
 using UnityEngine;
 using System.Collections;

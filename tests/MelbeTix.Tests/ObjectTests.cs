@@ -1,0 +1,98 @@
+using System.Collections;
+using System.Diagnostics;
+using System.Threading;
+using MelbeTix.Multiplayer.Events;
+using MelbeTix.Multiplayer.Unity;
+using MelbeTix.Util;
+using UnityEngine;
+using Xunit;
+
+public class ObjectTests : Online
+{
+	/// <summary>
+	/// This process hosts a custom game that the peer joins from the list; both are in the level.
+	/// </summary>
+	MuseMultiplayerClient InGameWith(Peer peer)
+	{
+		MuseMultiplayerClient me = Play(Name("objects"));
+		me.CreateLobby(false);
+		Until(() => MuseMultiplayerGame.Current != null);
+		peer.Ask("lobbies", "key " + me.Lobby.uniqueKey);
+		peer.Send("join " + me.Lobby.uniqueKey);
+		peer.WaitFor("level loaded:");
+		Until(() => me.GetLobbyPlayers().Length == 2);
+		return me;
+	}
+
+	[Fact]
+	public void ASpawnedObjectAppearsOnTheOtherClientAndFollowsIt()
+	{
+		Peer peer = Peer(Name("viewer"));
+		MuseMultiplayerClient me = InGameWith(peer);
+		Assert.True(MuseMultiplayerClient.Instance.ServerTime > 0);
+		MuseRemoteObject sign = Printer.Find(-1000);
+		Assert.Equal(-1000, sign.MyView.Id);
+		Assert.Contains("object: -1000 ", peer.Ask("objects", "object: -1000 "));
+
+		Program.Run("spawn");
+		MuseRemoteObject crate = ((Printer)Printer.All[Printer.All.Count - 1]).GetComponent<MuseRemoteObject>();
+		Until(() => crate.MyView != null);
+		ObjectView view = crate.MyView;
+		Assert.True(view.HaveControl);
+		// A view takes only updates sent after it took the last one, by each client's estimate
+		// of the server's time: changes here are spaced wider than the estimates differ.
+		peer.WaitFor("update: " + view.Id + " at (0.0, 0.0, 0.0)");
+		Pause(0.3);
+		Program.Run("move 1 2 3");
+		peer.WaitFor("update: " + view.Id + " at (1.0, 2.0, 3.0) ctrl " + me.Player.UserId);
+		Pause(0.3);
+		// Confirmed, so the next change goes out at once rather than after the resend delay.
+		Stopwatch sent = Stopwatch.StartNew();
+		Program.Run("move 4 5 6");
+		peer.WaitFor("update: " + view.Id + " at (4.0, 5.0, 6.0)");
+		Assert.True(sent.ElapsedMilliseconds < 2000);
+
+		Program.Run("timer 0.5");
+		peer.WaitFor("timer start 1: " + view.Id);
+		peer.WaitFor("timer finish 1: " + view.Id);
+		Program.Run("event hello");
+		peer.WaitFor("event hello: " + view.Id);
+
+		peer.Send("take");
+		Until(() => sign.MyView.Controller == peer.UserId);
+		peer.Send("lock");
+		Until(() => sign.IsLocked);
+		sign.TakeControl();
+		Assert.False(sign.IsLocal);
+
+		Pause(0.3);
+		Program.Run("destroy");
+		peer.WaitFor("destroyed: " + view.Id);
+	}
+
+	[Fact]
+	public void NewIdBlocksComeBeforeTheIdsRunOutAndControlIsReleasedOnANewUserId()
+	{
+		MuseMultiplayerClient me = Play(Name("ids"));
+		me.CreateLobby(false);
+		Until(() => MuseMultiplayerGame.Current != null && Printer.Find(-1000) != null);
+		ObjectViewPool pool = me.GetObjectViews(me.Lobby.RoomId);
+		Hashtable ids = new Hashtable();
+		for (int i = 0; i < 500; i++)
+		{
+			ObjectView view = pool.CreateObject(2);
+			Assert.True(view != null, "no id for object " + i);
+			ids.Add(view.Id, view);
+			Program.Frame();
+			Thread.Sleep(1);
+		}
+
+		MuseRemoteObject sign = Printer.Find(-1000);
+		sign.TakeControl();
+		int before = me.Client.UserId;
+		me.Client.BreakConnection();
+		Until(() => me.IsConnected && me.Client.UserId > 0 && me.Client.UserId != before);
+		Assert.Equal(-1, sign.MyView.Controller);
+		Assert.True(sign.IsUncontrolled);
+	}
+}
