@@ -13,9 +13,14 @@ public class ConnectionTests : Online
 		Assert.Equal(name, me.Player.UserName);
 		Assert.Equal(SolraLio.User.Id, me.Player.MuseUserId);
 		Assert.Equal(me.Client.UserId, me.Player.UserId);
+		Until(() => me.Player.icon != null);
 
 		Assert.Contains("system error:", Peer(name, null, false).WaitFor("error"));
 		Assert.StartsWith("connected as Guest_", Peer("Guest", null, false).WaitFor("connected as"));
+
+		me.ExitMultiplayer();
+		Assert.False(me);
+		Assert.False(me.Client.IsConnected());
 	}
 
 	[Fact]

@@ -42,6 +42,22 @@ public class GameTests : Online
 	}
 
 	[Fact]
+	public void AScoringIdIsNewAtEachRequestAndMinusOneWhenTheRequestFails()
+	{
+		GameConfig.GameSetting.WebServerUrl = "http://127.0.0.1:" + Server.Port + "/";
+		WWW first = ScoreId.Request(5, GameConfig.GameSetting.GameId, 1);
+		WWW second = ScoreId.Request(5, GameConfig.GameSetting.GameId, 1);
+		GameConfig.GameSetting.WebServerUrl = "http://127.0.0.1:1/";
+		WWW refused = ScoreId.Request(5, GameConfig.GameSetting.GameId, 1);
+		Until(() => first.isDone && second.isDone && refused.isDone);
+
+		Assert.True(ScoreId.Parse(first) > 0);
+		Assert.NotEqual(ScoreId.Parse(first), ScoreId.Parse(second));
+		Assert.Equal(-1, ScoreId.Parse(refused));
+		Assert.Equal(-1, ScoreId.Parse(null));
+	}
+
+	[Fact]
 	public void TheLevelLoadsOnlyOnceEveryPlayerHasIt()
 	{
 		Peer host = Peer(Name("waiter"));

@@ -23,6 +23,14 @@ public class LobbyTests : Online
 
 		host.Send("leave");
 		Until(() => Listed(me.GetLobbies(), key) == null);
+
+		MuseLobby older = new MuseLobby(1, "a", 8), newer = new MuseLobby(1, "b", 8);
+		older.MarkRelevant();
+		Wait(0.5f);
+		newer.MarkRelevant();
+		ArrayList byRelevance = new ArrayList { older, newer };
+		byRelevance.Sort(new LobbyRelevanceComparer());
+		Assert.Same(newer, byRelevance[0]);
 	}
 
 	[Fact]
@@ -66,9 +74,13 @@ public class LobbyTests : Online
 		Assert.Contains("level " + me.Lobby.level + " quick True private False inGame False", hosted);
 		Assert.Contains("player join: { Player 2 " + me.Player.UserName, host.WaitFor("player join:"));
 
+		Until(() => players[0].Ready && players[0].icon != null);
+
 		me.SetReady(false);
 		host.Ask("players", "2 " + me.Player.UserName + " id " + me.Player.UserId + " ready False");
-		Until(() => players[0].Ready);
+		host.Send("leave");
+		Until(() => me.IsGameHost && me.GetLobbyPlayers().Length == 1);
+		Assert.Equal(me.Player.UserName + "'s Game", me.Lobby.lobbyName);
 	}
 
 	[Fact]

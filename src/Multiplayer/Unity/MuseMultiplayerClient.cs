@@ -469,8 +469,8 @@ namespace MelbeTix.Multiplayer.Unity
 				if(user.GetId() != localPlayer.UserId)
 				{
 					player = new MusePlayer(user);
-					player.SetUserState(user);
 					players[user.GetId()] = player;
+					OnUserUpdate(user, user.GetVariables());
 				}
 				player.playerNumber = ++number;
 			}
