@@ -7,25 +7,11 @@ using Xunit;
 
 public class GameTests : Online
 {
-	/// <summary>
-	/// This process hosts a quick lobby that the peer joins.
-	/// </summary>
-	MuseMultiplayerClient HostWith(Peer joiner)
-	{
-		MuseMultiplayerClient me = Play(Name("gamehost"));
-		me.CreateLobby(true);
-		Until(() => me.IsGameHost);
-		joiner.Ask("lobbies", "key " + me.Lobby.uniqueKey);
-		joiner.Send("join " + me.Lobby.uniqueKey);
-		Until(() => me.GetLobbyPlayers().Length == 2);
-		return me;
-	}
-
 	[Fact]
 	public void TheHostStartsAGameWithAScoringIdAndEveryoneAcknowledges()
 	{
 		Peer joiner = Peer(Name("player"));
-		MuseMultiplayerClient me = HostWith(joiner);
+		MuseMultiplayerClient me = HostWith(joiner, true);
 
 		me.StartGame();
 		Assert.True(me.Lobby.inGame);
@@ -85,7 +71,7 @@ public class GameTests : Online
 	public void AtTheEndTheGroupMovesIntoTheNextLobby()
 	{
 		Peer joiner = Peer(Name("mover"));
-		MuseMultiplayerClient me = HostWith(joiner);
+		MuseMultiplayerClient me = HostWith(joiner, true);
 		me.StartGame();
 		Until(() => MuseMultiplayerGame.Current != null && MuseMultiplayerGame.Current.Begun);
 		int next = me.Lobby.nextLobby;
@@ -116,7 +102,7 @@ public class GameTests : Online
 	public void TheHostKicksAPlayerOutOfTheLobbyAndOthersMayNot()
 	{
 		Peer joiner = Peer(Name("kicked"));
-		MuseMultiplayerClient me = HostWith(joiner);
+		MuseMultiplayerClient me = HostWith(joiner, true);
 		MusePlayer kicked = me.GetLobbyPlayers()[1];
 		MusePlayer rejected = null;
 		me.onPlayerRejected += (player, reason) => rejected = player;

@@ -9,26 +9,13 @@ using Xunit;
 
 public class ObjectTests : Online
 {
-	/// <summary>
-	/// This process hosts a custom game that the peer joins from the list; both are in the level.
-	/// </summary>
-	MuseMultiplayerClient InGameWith(Peer peer)
-	{
-		MuseMultiplayerClient me = Play(Name("objects"));
-		me.CreateLobby(false);
-		Until(() => MuseMultiplayerGame.Current != null);
-		peer.Ask("lobbies", "key " + me.Lobby.uniqueKey);
-		peer.Send("join " + me.Lobby.uniqueKey);
-		peer.WaitFor("level loaded:");
-		Until(() => me.GetLobbyPlayers().Length == 2);
-		return me;
-	}
-
 	[Fact]
 	public void ASpawnedObjectAppearsOnTheOtherClientAndFollowsIt()
 	{
 		Peer peer = Peer(Name("viewer"));
-		MuseMultiplayerClient me = InGameWith(peer);
+		MuseMultiplayerClient me = HostWith(peer, false);
+		peer.WaitFor("level loaded:");
+		Until(() => MuseMultiplayerGame.Current != null);
 		Assert.True(MuseMultiplayerClient.Instance.ServerTime > 0);
 		MuseRemoteObject sign = Printer.Find(-1000);
 		Assert.Equal(-1000, sign.MyView.Id);

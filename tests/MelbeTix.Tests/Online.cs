@@ -64,6 +64,20 @@ public class Online : IDisposable
 		return MuseMultiplayerClient.Instance;
 	}
 
+	/// <summary>
+	/// This process hosts a lobby (quick, or a custom game) that the peer joins from its list.
+	/// </summary>
+	public MuseMultiplayerClient HostWith(Peer joiner, bool quick)
+	{
+		MuseMultiplayerClient me = Play(Name("host"));
+		me.CreateLobby(quick);
+		Until(() => me.IsGameHost);
+		joiner.Ask("lobbies", "key " + me.Lobby.uniqueKey);
+		joiner.Send("join " + me.Lobby.uniqueKey);
+		Until(() => me.GetLobbyPlayers().Length == 2);
+		return me;
+	}
+
 	public Peer Peer(string name, string page = null, bool signIn = true)
 	{
 		Peer peer = new Peer(name, page, signIn);
