@@ -168,7 +168,16 @@ public class Program
 		case "level": mp.SetLevel(int.Parse(w[1])); break;
 		case "start": mp.StartGame(); break;
 		case "kick": mp.KickUser(int.Parse(w[1]), MusePlayer.KickReason.Host); break;
-		case "leave": mp.LeaveLobby(); break;
+		case "leave":
+			// In a game level the game leaves, as a kicked player does, and the lobby level loads.
+			if (MuseMultiplayerGame.Current != null)
+			{
+				MuseMultiplayerGame.Current.LeaveGame();
+				Application.LoadLevel("lobby");
+			}
+			else
+				mp.LeaveLobby();
+			break;
 		case "score":
 			mp.Player[MusePlayer.ScoreField] = int.Parse(w[1]);
 			mp.UpdatePlayerState();
@@ -214,7 +223,7 @@ public class Program
 
 	static string Describe(MuseLobby lobby)
 	{
-		return string.Format("{0} key {1} level {2} quick {3} private {4} inGame {5} open {6}", lobby.lobbyName, lobby.uniqueKey, lobby.level, lobby.isQuick, lobby.isPrivate, lobby.inGame, lobby.openSlots);
+		return string.Format("{0} key {1} level {2} quick {3} private {4} inGame {5} open {6} scoring {7}", lobby.lobbyName, lobby.uniqueKey, lobby.level, lobby.isQuick, lobby.isPrivate, lobby.inGame, lobby.openSlots, lobby.scoringId);
 	}
 
 	static string Players(MusePlayer[] players)

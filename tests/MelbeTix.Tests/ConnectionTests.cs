@@ -42,6 +42,10 @@ public class ConnectionTests : Online
 	public void ADroppedConnectionReconnectsAndAServerChangeSignsInThere()
 	{
 		MuseMultiplayerClient me = Play(Name("mover"));
+		Peer host = Peer(Name("first"));
+		host.Send("create");
+		int key = int.Parse(host.WaitFor("lobby enter:").Split(" key ")[1].Split(' ')[0]);
+		Until(() => Listed(me.GetLobbies(), key) != null);
 		int first = me.Client.UserId;
 		me.Client.BreakConnection();
 		Until(() => me.IsConnected && me.Client.UserId > 0 && me.Client.UserId != first);
@@ -56,6 +60,8 @@ public class ConnectionTests : Online
 			Until(() => me.IsConnected && me.Client.UserId > 0 && me.Client.UserId != before && me.Player.UserId == me.Client.UserId);
 			Assert.Equal(other.Port, me.Client.serverPort);
 			Assert.Equal(name, me.Player.UserName);
+			// The new server's list replaces the old one's.
+			Until(() => Listed(me.GetLobbies(), key) == null);
 		}
 		finally
 		{

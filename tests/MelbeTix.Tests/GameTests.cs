@@ -91,11 +91,17 @@ public class GameTests : Online
 		Until(() => MuseMultiplayerGame.Current != null);
 		MuseLobby lobby = me.Lobby;
 		int level = lobby.level;
+		string error = null;
+		me.onSystemError += (message, cause) => error = message;
 
-		MuseMultiplayerGame.Current.LeaveGame();
+		Program.Run("leave");
 		Assert.False(me.IsInLobby);
 		Assert.Equal(level + 1, lobby.level);
 		Assert.Equal("general", ChatManager.Channel);
+		Wait(1);
+		Assert.Null(error);
+		me.CreateLobby(false);
+		Until(() => MuseMultiplayerGame.Current != null && me.Lobby != lobby);
 	}
 
 	[Fact]

@@ -44,6 +44,13 @@ public class ObjectTests : Online
 		peer.WaitFor("timer finish 1: " + view.Id);
 		Program.Run("event hello");
 		peer.WaitFor("event hello: " + view.Id);
+		// A release made while the move awaits its confirmation goes out after it.
+		Pause(0.3);
+		Program.Run("move 4 5 7");
+		me.Client.Muse.UpdateViews();
+		Program.Run("release");
+		peer.Ask("objects", "object: " + view.Id + " at (4.0, 5.0, 7.0) ctrl -1 lock -1");
+		Program.Run("take");
 
 		peer.Send("take");
 		Until(() => sign.MyView.Controller == peer.UserId);

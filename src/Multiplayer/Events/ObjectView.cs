@@ -243,7 +243,9 @@ namespace MelbeTix.Multiplayer.Events
 				if(update.GetInteger(UpdateNumField) <= updateNumber)
 				{
 					lastUpdateTime = MuseEventClient.EstimatedServerTime;
-					ctrlChange = false;
+					// A control change made after the confirmed send has yet to go out.
+					if(!fieldChangeTimes.Contains(ControllerField) || (int) fieldChangeTimes[ControllerField] < lastSendTime)
+						ctrlChange = false;
 					lastConfirmedUpdate = (int) update.GetInteger(UpdateNumField);
 				}
 				break;

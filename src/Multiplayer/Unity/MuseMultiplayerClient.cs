@@ -442,6 +442,8 @@ namespace MelbeTix.Multiplayer.Unity
 		}
 		void OnRoomListUpdate(Hashtable rooms)
 		{
+			lobbies.Clear();
+			UpdateLobbyArray();
 			foreach(Room room in rooms.Values)
 			{ OnRoomAdded(room);
 			}
