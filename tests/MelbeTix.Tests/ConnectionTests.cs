@@ -44,7 +44,7 @@ public class ConnectionTests : Online
 		MuseMultiplayerClient me = Play(Name("mover"));
 		Peer host = Peer(Name("first"));
 		host.Send("create");
-		int key = int.Parse(host.WaitFor("lobby enter:").Split(" key ")[1].Split(' ')[0]);
+		int key = KeyOf(host.WaitFor("lobby enter:"));
 		Until(() => Listed(me.GetLobbies(), key) != null);
 		int first = me.Client.UserId;
 		me.Client.BreakConnection();

@@ -125,7 +125,15 @@ public class Online : IDisposable
 		host.Send("quick");
 		string entered = host.WaitFor("lobby enter:");
 		Assert.Contains("quick True", entered);
-		return int.Parse(entered.Split(" key ")[1].Split(' ')[0]);
+		return KeyOf(entered);
+	}
+
+	/// <summary>
+	/// The lobby key in a line the example printed.
+	/// </summary>
+	public static int KeyOf(string line)
+	{
+		return int.Parse(line.Split(" key ")[1].Split(' ')[0]);
 	}
 
 	public static MuseLobby Listed(MuseLobby[] lobbies, int key)
