@@ -69,7 +69,7 @@ namespace MelbeTix.Multiplayer
 		/// </summary>
 		public object this[string field]
 		{
-			get { return variables.ContainsKey(field) ? variables[field] : 0; }
+			get { return variables.ContainsKey(field) ? ((RoomVariable)variables[field]).GetValue() : 0; }
 			set
 			{
 				if (field[0] != '_')

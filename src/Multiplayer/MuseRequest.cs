@@ -20,7 +20,7 @@ namespace MelbeTix.Multiplayer
             form.AddField(name, value);
         }
 
-        public void AddField(string name, float value)
+        public void AddField(string name, long value)
         {
             form.AddField(name, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }

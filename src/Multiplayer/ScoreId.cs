@@ -8,8 +8,7 @@ namespace MelbeTix.Multiplayer
         {
             // Asks the game server for a new scoring room id; Parse turns the reply into the id.
             MuseRequest req = new MuseRequest("game/getNextRoomId.do");
-            // Sent as a float, so very large user ids lose precision.
-            req.AddField("creatorId", (float)userId);
+            req.AddField("creatorId", userId);
             req.AddField("gameId", gameId);
 			req.AddField("level", level);
             return req.Send();

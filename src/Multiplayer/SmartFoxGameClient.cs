@@ -60,9 +60,9 @@ namespace MelbeTix.Multiplayer
 
                 public SmartFoxGameClient ()
                 {
-                        // Handlers are registered on static events in the constructor, and only
-                        // the finalizer removes them. The events hold this instance, so the
-                        // finalizer cannot run while they are attached.
+                        // Handlers are registered on static events here and at each Connect, and
+                        // Disconnect removes them. The events hold this instance, so the finalizer
+                        // cannot run while they are attached.
                         AddCallbacks ();
                 }
 
@@ -168,8 +168,10 @@ namespace MelbeTix.Multiplayer
                         Log.Info (string.Format ("Connecting to {0}:{1}/{2}",
                                                                                                                                                                                                                                                                                                                                                                  serverName, serverPort, application));
                         AppName = application;
-                        // Every Connect builds a new client and event client. The old ones are not
-                        // disconnected or destroyed here.
+                        // Every Connect builds a new client and event client, after disconnecting
+                        // and destroying the old ones.
+                        Disconnect ();
+                        AddCallbacks ();
                         client = new SmartFoxClient ();
                         // In queue mode, events are delivered only when UpdateClient drains the
                         // queue, so handlers run on the thread calling UpdateClient.
@@ -220,8 +222,10 @@ namespace MelbeTix.Multiplayer
                         if (client != null) {
                                 // The counter starts at 0, so the first UpdateClient after a lost
                                 // connection can reconnect right away.
-                                if (updates % minUpdatesBeforeReconnect == 0 && !client.IsConnected () && !isConnecting)
+                                if (updates % minUpdatesBeforeReconnect == 0 && !client.IsConnected () && !isConnecting) {
                                         client.Connect (serverName, serverPort);
+                                        isConnecting = true;
+                                }
 
                                 updates++;
 
@@ -419,8 +423,9 @@ namespace MelbeTix.Multiplayer
 
                 public void Disconnect ()
                 {
-                        // The try covers only the client calls; muse is destroyed even if logout
-                        // throws.
+                        // The try covers only the client calls; muse is destroyed and the handlers
+                        // removed even if logout throws. The client is cleared, so UpdateClient
+                        // makes no reconnect.
                         if (client != null)  
                                 try {
                                         client.Logout ();
@@ -430,6 +435,8 @@ namespace MelbeTix.Multiplayer
                                 }
                         if (muse != null)
                                 muse.Destroy ();
+                        RemoveCallbacks ();
+                        client = null;
                 }
 
                 public void BreakConnection ()

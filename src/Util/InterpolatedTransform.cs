@@ -22,10 +22,9 @@ namespace MelbeTix.Util
 			positionInterpolator.Update();
 			rotationInterpolator.Update();
 
-			// Writes local values although the interpolators were seeded from world values, so the
-			// two agree only when the transform has no parent.
-			transform.localPosition = positionInterpolator.Value;
-			transform.localRotation = rotationInterpolator.Value;
+			// World values, as the interpolators were seeded with.
+			transform.position = positionInterpolator.Value;
+			transform.rotation = rotationInterpolator.Value;
 		}
 
 		public void AddDataPoint(Quaternion r, Vector3 p)

@@ -20,7 +20,12 @@ public class ConnectionTests : Online
 
 		me.ExitMultiplayer();
 		Assert.False(me);
+		for (int i = 0; i < me.Client.minUpdatesBeforeReconnect; i++)
+			me.Client.UpdateClient();
 		Assert.False(me.Client.IsConnected());
+		// Back in the lobby level, the next client signs in alone.
+		UnityEngine.Application.LoadLevel("lobby");
+		Until(() => MuseMultiplayerClient.Instance != null && MuseMultiplayerClient.Instance.IsConnected);
 	}
 
 	[Fact]

@@ -102,6 +102,18 @@ public class GameTests : Online
 		Assert.Null(error);
 		me.CreateLobby(false);
 		Until(() => MuseMultiplayerGame.Current != null && me.Lobby != lobby);
+		Program.Run("leave");
+
+		// A game level whose scripts never read Current ends its game all the same.
+		foreach (MuseLevel next in me.availableLevels)
+		{
+			next.sceneName = "plain" + next.sceneName;
+			Engine.RegisterLevel(next.sceneName, () => new GameObject("Game").AddComponent<MuseMultiplayerGame>());
+		}
+		me.CreateLobby(false);
+		Until(() => Engine.LoadedLevel.StartsWith("plain"));
+		Program.Run("end");
+		Assert.False(me.IsInLobby);
 	}
 
 	[Fact]

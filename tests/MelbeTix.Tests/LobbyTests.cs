@@ -23,6 +23,14 @@ public class LobbyTests : Online
 
 		host.Send("leave");
 		Until(() => Listed(me.GetLobbies(), key) == null);
+		// A room that is no lobby comes and goes while this player is in none.
+		string error = null;
+		me.onSystemError += (message, cause) => error = message;
+		me.Client.JoinChannel("party");
+		Until(() => me.Client.GetRoomByName("party") != null);
+		me.Client.LeaveChannel("party");
+		Until(() => me.Client.GetRoomByName("party") == null);
+		Assert.Null(error);
 
 		MuseLobby older = new MuseLobby(1, "a", 8), newer = new MuseLobby(1, "b", 8);
 		older.MarkRelevant();
@@ -47,6 +55,8 @@ public class LobbyTests : Online
 		Assert.Equal(1, me.Player.playerNumber);
 		Assert.Same(me.Lobby, entered);
 		Assert.Equal("game_" + entered.uniqueKey, MelbeTix.ChatManager.Channel);
+		entered["round"] = 3;
+		Assert.Equal(3, entered["round"]);
 
 		watcher.Ask("lobbies", "key " + entered.uniqueKey + " level " + entered.level + " quick True private False inGame False open 7");
 		me.SetLevel(1 - entered.level);

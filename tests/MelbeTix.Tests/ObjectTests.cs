@@ -38,6 +38,14 @@ public class ObjectTests : Online
 		Program.Run("move 4 5 6");
 		peer.WaitFor("update: " + view.Id + " at (4.0, 5.0, 6.0)");
 		Assert.True(sent.ElapsedMilliseconds < 2000);
+		// A change made while an update awaits its confirmation goes in the next update; that
+		// one, lost on its way, is sent again after the resend delay.
+		Pause(0.3);
+		Program.Run("move 7 8 9");
+		me.Client.Muse.UpdateViews();
+		Program.Run("move 7 8 10");
+		Until(() => view.GetViewUpdate() != null);
+		peer.WaitFor("update: " + view.Id + " at (7.0, 8.0, 10.0)");
 
 		Program.Run("timer 0.5");
 		peer.WaitFor("timer start 1: " + view.Id);
@@ -70,6 +78,8 @@ public class ObjectTests : Online
 		MuseMultiplayerClient me = Play(Name("ids"));
 		me.CreateLobby(false);
 		Until(() => MuseMultiplayerGame.Current != null && Printer.Find(-1000) != null);
+		// Before the server's answer to its id request, a pool has no id to give.
+		Assert.Null(new ObjectViewPool(me.Client.Muse, me.Lobby.RoomId).CreateObject(2));
 		ObjectViewPool pool = me.GetObjectViews(me.Lobby.RoomId);
 		Hashtable ids = new Hashtable();
 		for (int i = 0; i < 500; i++)

@@ -30,6 +30,8 @@ public class WireFormatTests
 		Assert.True(got.GetFlag(0) && got.GetFlag(63) && !got.GetFlag(1));
 		Assert.Contains("Server", got.ToString());
 		Assert.Equal(sent.Encode(), got.Encode());
+		byte[] data = sent.Encode();
+		Assert.Equal(data.Length, data[2] << 8 | data[3]);
 	}
 
 	[Fact]
@@ -43,13 +45,15 @@ public class WireFormatTests
 		Assert.Equal(original.Encode(), clone.Encode());
 
 		clone.SetString(17, "x");
+		clone.SetInteger(16, 8);
 		MuseEvent got = MuseEvent.Decode(clone.Encode());
 
 		Assert.Equal("x", got.GetString(17));
-		Assert.Equal(7, got.GetInteger(16));
+		Assert.Equal(8, got.GetInteger(16));
 		Assert.Equal(0, got.GetFloat(16));
 		Assert.True(got.GetFlag(5));
 		Assert.Equal(string.Empty, MuseEvent.Decode(original.Encode()).GetString(17));
+		Assert.Equal(7, original.GetInteger(16));
 	}
 
 	[Fact]

@@ -95,9 +95,11 @@ namespace MelbeTix.Multiplayer.Events
 			validTime = other.validTime;
 			eventScope = other.eventScope;
 			flags = other.flags;
-			// The list is new, but the field objects are shared, so a later Set on either event
-			// changes the value seen by both.
+			// The list and its field objects are copied, so a later Set on either event leaves the
+			// other as it was.
 			fields = new ArrayList(other.fields);
+			for(int i=0;i<fields.Count;i++)
+				fields[i] = ((Field)fields[i]).Clone();
 		}
 		
 		/// <summary>
@@ -400,11 +402,9 @@ namespace MelbeTix.Multiplayer.Events
 				// Total size including the header; above 32767 bytes the cast to short wraps to a
 				// negative value.
 				length = (short)(data.Length);
-				// The short is widened to an int before the byte swap, so the two bytes are taken
-				// from bits 8 to 15 and 0 to 7 of the swapped value, giving the big-endian short.
-				int netLen = IPAddress.HostToNetworkOrder(length);
-				data[lenPilPos++] = (byte)(netLen>>8);
-				data[lenPilPos++] = (byte)(netLen);
+				// The high byte first, as WriteInt puts every short on the wire.
+				data[lenPilPos++] = (byte)(length>>8);
+				data[lenPilPos++] = (byte)(length);
 				dirty = false;
 			}
 			return data;
@@ -528,6 +528,10 @@ namespace MelbeTix.Multiplayer.Events
 			
 			public abstract void WriteData(BinaryWriter writer);
 			
+			public Field Clone()
+			{
+				return (Field)MemberwiseClone();
+			}
 		}
 		
 		internal class IntField:Field

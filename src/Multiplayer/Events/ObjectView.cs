@@ -139,6 +139,9 @@ namespace MelbeTix.Multiplayer.Events
 
 				up.GetFields().Clear();
 				int numFields = 0;
+				// A resend of an unconfirmed update takes every changed field, as the lost one held
+				// fields changed before the last send.
+				int since = lastConfirmedUpdate < updateNumber ? 0 : lastSendTime;
 
 				ArrayList fields = state.GetFields();
 				for(int i = 0; i < fields.Count; i++)
@@ -147,7 +150,7 @@ namespace MelbeTix.Multiplayer.Events
 					if(fieldChangeTimes.Contains(f.id))
 					{
 						int valid = (int) fieldChangeTimes[f.id];
-						if(valid >= lastSendTime)
+						if(valid >= since)
 						{
 							numFields += 1;
 							up.CopyFieldFrom(f.id, state);
@@ -155,7 +158,7 @@ namespace MelbeTix.Multiplayer.Events
 					}
 				}
 				
-				if(flagsChangeTime >= lastSendTime || numFields > 0)
+				if(flagsChangeTime >= since || numFields > 0)
 				{
 					// There are changes or this is a resend
 					numFields += 1;

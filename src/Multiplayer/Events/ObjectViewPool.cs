@@ -14,7 +14,8 @@ namespace MelbeTix.Multiplayer.Events
 		
 		private int managedRoom;
 		private int nextId = -1;
-		private int lastBlockId;
+		// Below nextId until the server's first block arrives, so no id is given out before it.
+		private int lastBlockId = -2;
 		private Hashtable views;
 		private ObjectView[] viewArray = new ObjectView[0];
 

@@ -331,9 +331,11 @@ namespace MelbeTix.Multiplayer.Unity
 			SmartFoxClientAPI.SFSEvent.onRoomVariablesUpdate -= OnRoomVariablesUpdate;
 			SmartFoxClientAPI.SFSEvent.onUserEnterRoom -= OnUserEnter;
 			SmartFoxClientAPI.SFSEvent.onUserLeaveRoom -= OnUserLeave;
+			SmartFoxClientAPI.SFSEvent.onUserVariablesUpdate -= OnUserUpdate;
 			SmartFoxClientAPI.SFSEvent.onLogin -= OnLogin;
 			client.Muse.onPublicRoomVarsUpdate -= OnPublicRoomVarsUpdate;
 			client.Muse.onUserRemoved -= OnUserRemoved;
+			SmartFoxClientAPI.SFSEvent.onDebugMessage -= OnDebugMessage;
 			if(UserData.LocalUser != null)
 			{ UserData.LocalUser.AvatarUrlLoaded -= OnAvatarUrlLoaded;
 			}
@@ -500,7 +502,7 @@ namespace MelbeTix.Multiplayer.Unity
 				lobbies.Remove(roomId);
 				UpdateLobbyArray();
 			}
-			if(currentLobby == lobby)
+			if(lobby != null && currentLobby == lobby)
 			{
 				Debug.LogError("Current lobby was deleted by the server!");
 				if(onSystemError != null)
@@ -513,7 +515,7 @@ namespace MelbeTix.Multiplayer.Unity
 		{
 			Debug.Log(user.GetName() + " is here");
 
-			if(currentLobby != null && currentLobby.room.GetId() == roomId && !players.ContainsKey(user.GetId()))
+			if(currentLobby != null && currentLobby.RoomId == roomId && !players.ContainsKey(user.GetId()))
 			{
 				MusePlayer player = new MusePlayer(user);
 				//set player number manually for local clients because if a client is created from a desync ID
@@ -531,12 +533,11 @@ namespace MelbeTix.Multiplayer.Unity
 		}
 		void OnUserLeave(int roomId, int userId, string name)
 		{
-			if(currentLobby != null && currentLobby.room.GetId() == roomId)
+			if(currentLobby != null && currentLobby.RoomId == roomId)
 			{
 				Debug.Log(name + " has left ");
 				MusePlayer player = (MusePlayer)players[userId];
-				players.Remove(userId);
-				UpdatePlayerArray();
+				RemovePlayer(userId);
 				// Closes the gap left by the leaver: with players 1,2,3,4 and number 2 leaving, 3
 				// and 4 become 2 and 3. If player 1 leaves, the old number 2 becomes host.
 				foreach(MusePlayer p in playerArray)
@@ -562,7 +563,7 @@ namespace MelbeTix.Multiplayer.Unity
 		}
 		void OnUserRemoved(int userId, int roomId, int reason)
 		{
-			if(currentLobby != null && currentLobby.room.GetId() == roomId)
+			if(currentLobby != null && currentLobby.RoomId == roomId)
 			{
 				MusePlayer.KickReason kReason = (MusePlayer.KickReason)reason;
 				MusePlayer p = (MusePlayer)players[userId];
@@ -777,7 +778,7 @@ namespace MelbeTix.Multiplayer.Unity
 			if(localPlayer != null && currentLobby != null)
 			{
 				Hashtable vars = localPlayer.Fields;
-				client.UpdateUser(vars, currentLobby.room.GetId());
+				client.UpdateUser(vars, currentLobby.RoomId);
 			}
 		}
 		public void UpdateLobbyState()
@@ -875,6 +876,7 @@ namespace MelbeTix.Multiplayer.Unity
 					ChatManager.JoinChat();
 				}
 				players.Clear();
+				UpdatePlayerArray();
 				currentLobby = null;
 				starting = false;
 				if(onLobbyExit != null)
@@ -885,6 +887,7 @@ namespace MelbeTix.Multiplayer.Unity
 			{
 				localPlayer.playerNumber = -1;
 				players.Clear();
+				UpdatePlayerArray();
 				currentLobby = null;
 				starting = false;
 			}

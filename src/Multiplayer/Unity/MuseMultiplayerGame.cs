@@ -164,6 +164,8 @@ namespace MelbeTix.Multiplayer.Unity {
 
 	void Awake () {
 	    if (Client) {
+		// Set here, not only when Current is read, so that OnDisable ends this game.
+		lastGame = this;
 		rom = GetComponent (typeof (MuseRemoteObjectManager)) as MuseRemoteObjectManager;
 		// The manager must be initialised with this room's views before any remote object calls
 		// Init on it, because remote objects poll IsInitialized.
