@@ -59,27 +59,3 @@ namespace MelbeTix.Multiplayer.Events
     [Serializable]
     public delegate void TimerEvent(Timer t);
 }
-
-public delegate void AvatarUrlLoadedHandler(UserDataEvent ev);
-
-public interface IUserData {
-    event PersonaLoadedHandler PersonaLoaded;
-    event AvatarUrlLoadedHandler AvatarUrlLoaded;
-    event UserLoadFailedHandler LoadFailed;
-
-    UserKey RawUser {
-        get;
-    }
-    string PersonaName {
-        get;
-    }
-    string AvatarUrl {
-        get;
-    }
-    bool IsLocalUser {
-        get;
-    }
-}
-
-public delegate void PersonaLoadedHandler(UserDataEvent ev);
-public delegate void UserLoadFailedHandler(UserDataErrorEvent ev);
