@@ -60,14 +60,13 @@ public class MuseEventClient
 		fox = client;
 		sysHandlers = new Hashtable();
 		appHandlers = new Hashtable();
-		// The numeric keys are action ids of system events; 14, 15 and 5 share the view-update
-		// path.
-		this.SetSysHandler(2, new ServerEventHandler(OnTimeSyncResponse));
-		this.SetSysHandler(17, new ServerEventHandler(OnGiveIdBlock));
-		this.SetSysHandler(14, new ServerEventHandler(OnUpdateView));
-		this.SetSysHandler(15, new ServerEventHandler(OnUpdateView));
-		this.SetSysHandler(4, new ServerEventHandler(OnRemoveUser));
-		this.SetSysHandler(5, new ServerEventHandler(OnUpdateView));
+		// View updates, their confirmations and timers share the view-update path.
+		this.SetSysHandler(SystemEvents.SyncResponseAction, new ServerEventHandler(OnTimeSyncResponse));
+		this.SetSysHandler(SystemEvents.AssignIdBlockAction, new ServerEventHandler(OnGiveIdBlock));
+		this.SetSysHandler(SystemEvents.UpdateViewAction, new ServerEventHandler(OnUpdateView));
+		this.SetSysHandler(SystemEvents.ConfirmUpdateViewAction, new ServerEventHandler(OnUpdateView));
+		this.SetSysHandler(SystemEvents.RemoveUserAction, new ServerEventHandler(OnRemoveUser));
+		this.SetSysHandler(SystemEvents.TimerAction, new ServerEventHandler(OnUpdateView));
 	}
 	
 	public static int LocalUserId {
@@ -167,7 +166,7 @@ public class MuseEventClient
 	/// </summary>
 	internal void SendRemoveUser(int userId, int roomId, int reason)
 	{
-		MuseEvent RemoveMessage = new MuseEvent(userId, 4, MuseEvent.Scope.Broadcast);
+		MuseEvent RemoveMessage = new MuseEvent(userId, SystemEvents.RemoveUserAction, MuseEvent.Scope.Broadcast);
 		RemoveMessage.ValidTime = EstimatedServerTime;
 		RemoveMessage.SetInteger(0, reason);
 		SendSysEvent(RemoveMessage, roomId);
@@ -182,14 +181,14 @@ public class MuseEventClient
 	/// Sends a system event with subject 0 and action 1:  time sync
 	/// </summary>
 	public void SyncTime() {
-		MuseEvent msg = new MuseEvent(0, 1, MuseEvent.Scope.Server);
+		MuseEvent msg = new MuseEvent(0, SystemEvents.SyncRequestAction, MuseEvent.Scope.Server);
 		msg.ValidTime = EstimatedServerTime;
 		this.SendSysEvent(msg, fox.activeRoomId);
 	}
 	
 	public void Ping()
 	{
-		MuseEvent msg = new MuseEvent(0, 3, MuseEvent.Scope.Server);
+		MuseEvent msg = new MuseEvent(0, SystemEvents.PingAction, MuseEvent.Scope.Server);
 		msg.ValidTime = EstimatedServerTime;
 		this.SendSysEvent(msg, fox.activeRoomId);
 	}

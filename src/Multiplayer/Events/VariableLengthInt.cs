@@ -93,7 +93,7 @@ namespace MelbeTix.Multiplayer.Events
 
             if (v >= 64) b |= MORE_BIT;
 
-            b |= (byte)(v & 0x3f); // 111111
+            b |= (byte)(v & SIX_BITS);
 
             s.Write(b);
             v >>= 6;
@@ -102,7 +102,7 @@ namespace MelbeTix.Multiplayer.Events
             // when on, tells reader to continue reading more bytes.
             while (v >= 0x80)
             {   // Whilst more than 7 bits to write
-                s.Write((byte)(v | 0x80));  // Write next 7 bits, set high bit
+                s.Write((byte)(v | MORE_BIT));  // Write next 7 bits, set high bit
                 v >>= 7;    // Shift down 7 bits
                 c++;
             }
