@@ -139,7 +139,7 @@ namespace MelbeTix.Multiplayer
 				// Timer travels as hundredths in an int, e.g. 12.34 s is sent as 1234 and read
 				// back as 12.34.
 				int newTimer = UpdateInt((int)(timer * 100), TimerField, changed);
-				timer = (float)newTimer * 0.01f;
+				timer = newTimer * 0.01f;
 
 				SetDefaultName();
 			}

@@ -96,8 +96,7 @@ namespace MelbeTix.Multiplayer
 				if (fields.Contains(MuseIdField))
 				{
 					// Stored as int, so ids are cut to 32 bits by the setter; -1 means unknown.
-					int id = (int)fields[MuseIdField];
-					return (long) id;
+					return (int)fields[MuseIdField];
 				}
 				else
 				{

@@ -163,7 +163,7 @@ namespace MelbeTix.Multiplayer
 
                 public void Connect (string server, string userName, string application)
                 {
-                        serverName = server.ToString ();
+                        serverName = server;
                         UserName = userName;
                         Log.Info (string.Format ("Connecting to {0}:{1}/{2}",
                                                                                                                                                                                                                                                                                                                                                                  serverName, serverPort, application));

@@ -13,8 +13,7 @@ namespace MelbeTix.Util
 		public static Vector3 GetVector3(ObjectView o, int fieldId)
 		{
 			VectorFloat vec = o.GetVector(fieldId);
-			Vector3 v = new Vector3(vec.x, vec.y, vec.z);
-			return v;
+			return new Vector3(vec.x, vec.y, vec.z);
 		}
 
 		public static void SetVector3(ObjectView o, int fieldId, Vector3 v)

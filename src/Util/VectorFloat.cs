@@ -47,14 +47,12 @@ namespace MelbeTix.Util
 
 		public static VectorFloat operator +(VectorFloat a, VectorFloat b)
 		{
-			VectorFloat c = new VectorFloat (a.x + b.x, a.y + b.y, a.z + b.z);
-			return c;
+			return new VectorFloat (a.x + b.x, a.y + b.y, a.z + b.z);
 		}
 
 		public static VectorFloat operator -(VectorFloat a, VectorFloat b)
 		{
-			VectorFloat c = new VectorFloat (a.x - b.x, a.y - b.y, a.z - b.z);
-			return c;
+			return new VectorFloat (a.x - b.x, a.y - b.y, a.z - b.z);
 		}
 
 		public static bool operator ==(VectorFloat a, VectorFloat b)

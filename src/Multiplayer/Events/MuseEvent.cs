@@ -314,8 +314,7 @@ namespace MelbeTix.Multiplayer.Events
 			if (deff is VectorField) {
 				return ((VectorField)deff).data;
 			}
-			VectorFloat v = new VectorFloat(0,0,0);
-			return v;
+			return new VectorFloat(0,0,0);
 		}
 		
 		public float GetFloat(int fieldId)
@@ -343,8 +342,7 @@ namespace MelbeTix.Multiplayer.Events
 		
 		public override string ToString()
 		{
-			string res = string.Format("[MuseEvent({0}): {1} {2} {3} @{4} ({5})]", version, subjectId, actionId, eventScope, validTime, FieldsOneLine());
-			return res;
+			return string.Format("[MuseEvent({0}): {1} {2} {3} @{4} ({5})]", version, subjectId, actionId, eventScope, validTime, FieldsOneLine());
 		}
 		
 		public string FieldsOneLine()
@@ -378,14 +376,13 @@ namespace MelbeTix.Multiplayer.Events
 			// Re-encodes only after a change; otherwise the cached bytes are returned, which on
 			// the default path can be the shared buffer's last copy.
 			if (dirty || data == null) {
-				MemoryStream mStream = buffer;
-				BinaryWriter writer = new BinaryWriter(mStream, stringEncoding);
+				BinaryWriter writer = new BinaryWriter(buffer, stringEncoding);
 				// Truncating the reused buffer drops bytes left over from a longer earlier event.
-				mStream.SetLength(0);
+				buffer.SetLength(0);
 				WriteInt(writer, version);
 				// Byte offset of the length field, which is rewritten after the total size is
 				// known.
-				long lenPilPos = mStream.Position;				
+				long lenPilPos = buffer.Position;				
 				WriteInt(writer, length); // Leave 2 bytes in the end as placeholder
 				WriteInt(writer, subjectId);
 				WriteInt(writer, actionId);
@@ -398,7 +395,7 @@ namespace MelbeTix.Multiplayer.Events
 					fld.WriteHeader(writer);
 					fld.WriteData(writer);
 				}
-				data = mStream.ToArray();
+				data = buffer.ToArray();
 				// Total size including the header; above 32767 bytes the cast to short wraps to a
 				// negative value.
 				length = (short)(data.Length);
@@ -462,7 +459,7 @@ namespace MelbeTix.Multiplayer.Events
 					case FieldType.String: {
 						// The length prefix is a big-endian short, so strings longer than 32767
 						// encoded bytes cannot round-trip.
-						short strLen = (short)ReadInt16(reader);
+						short strLen = ReadInt16(reader);
 						byte[] strBytes = reader.ReadBytes(strLen);
 						string strVal = stringEncoding.GetString(strBytes);
 						msg.SetString(fieldId, strVal);
@@ -649,8 +646,7 @@ namespace MelbeTix.Multiplayer.Events
 			int	x = BitConverter.ToInt32(data, position);
 			int y = IPAddress.NetworkToHostOrder(x);
 			data = BitConverter.GetBytes(y);
-			float onlyValue = System.BitConverter.ToSingle(data, 0);
-			return onlyValue;
+			return BitConverter.ToSingle(data, 0);
 		}
 		
 		private static void WriteInt(BinaryWriter writer, int val)

@@ -195,12 +195,10 @@ public class MuseEventClient
 
 	public void SendEvent(MuseEvent evt, int room)
 	{
-		string eventBase64 = string.Empty;
-		
 		// Overwrites any ValidTime the caller set; before a sync this is -1.
 		evt.ValidTime = EstimatedServerTime;
 		byte[] data = evt.Encode();
-		eventBase64 = Convert.ToBase64String(data);
+		string eventBase64 = Convert.ToBase64String(data);
 		this.FoxDebug(evt.ToString());
 		try {
 			fox.SendXtMessage("MuseEvents", ApplicationLayer, new ArrayList(new string[]{eventBase64}), "str", room);

@@ -83,7 +83,6 @@ namespace MelbeTix.Multiplayer.Events
         private static void Write7BitEncodedInt(BinaryWriter s, long val)
         {
             long v = val;
-            byte c = 1;
             byte b = 0;
             if (v < 0)
             {
@@ -104,7 +103,6 @@ namespace MelbeTix.Multiplayer.Events
             {   // Whilst more than 7 bits to write
                 s.Write((byte)(v | MORE_BIT));  // Write next 7 bits, set high bit
                 v >>= 7;    // Shift down 7 bits
-                c++;
             }
             if ((b & MORE_BIT) > 0)
                 s.Write((byte)v);   // Write remaining bits

@@ -1028,7 +1028,7 @@ namespace MelbeTix.Multiplayer.Unity
 			ArrayList games = new ArrayList();
 			for(int i = 0; i < lobbyArray.Length; i++)
 			{
-				MuseLobby lobby = (MuseLobby)lobbyArray[i];
+				MuseLobby lobby = lobbyArray[i];
 				if(lobby != null && lobby.isQuick && lobby.Open && IsValidLevel(lobby.level))
 				{
 					games.Add(lobby);
@@ -1041,7 +1041,7 @@ namespace MelbeTix.Multiplayer.Unity
 			ArrayList games = new ArrayList();
 			for(int i = 0; i < lobbyArray.Length; i++)
 			{
-				MuseLobby lobby = (MuseLobby)lobbyArray[i];
+				MuseLobby lobby = lobbyArray[i];
 				if(lobby != null && lobby.isQuick && IsValidLevel(lobby.level))
 				{
 					games.Add(lobby);
@@ -1059,7 +1059,7 @@ namespace MelbeTix.Multiplayer.Unity
 			ArrayList ps = new ArrayList();
 			for(int i = 0; i < playerArray.Length; i++)
 			{
-				MusePlayer p = (MusePlayer)playerArray[i];
+				MusePlayer p = playerArray[i];
 				if(p != null && p.playerNumber > 0)
 				{
 					ps.Add(p);
