@@ -165,8 +165,7 @@ namespace MelbeTix.Multiplayer
                 {
                         serverName = server;
                         UserName = userName;
-                        Log.Info (string.Format ("Connecting to {0}:{1}/{2}",
-                                                                                                                                                                                                                                                                                                                                                                 serverName, serverPort, application));
+                        Log.Info (string.Format ("Connecting to {0}:{1}/{2}", serverName, serverPort, application));
                         AppName = application;
                         // Every Connect builds a new client and event client, after disconnecting
                         // and destroying the old ones.

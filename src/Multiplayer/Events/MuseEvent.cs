@@ -299,9 +299,9 @@ namespace MelbeTix.Multiplayer.Events
 		#region Get
 		public long GetInteger(int fieldId)
 		{
-			Field deff = GetField(fieldId);
-			if (deff is IntField) {
-				return ((IntField)deff).data;
+			Field field = GetField(fieldId);
+			if (field is IntField) {
+				return ((IntField)field).data;
 			}
 			// A missing field or one of another type reads as 0, so callers cannot tell it apart
 			// from a stored 0.
@@ -310,27 +310,27 @@ namespace MelbeTix.Multiplayer.Events
 		
 		public VectorFloat GetVector(int fieldId)
 		{
-			Field deff = GetField(fieldId);
-			if (deff is VectorField) {
-				return ((VectorField)deff).data;
+			Field field = GetField(fieldId);
+			if (field is VectorField) {
+				return ((VectorField)field).data;
 			}
 			return new VectorFloat(0,0,0);
 		}
 		
 		public float GetFloat(int fieldId)
 		{
-			Field deff = GetField(fieldId);
-			if (deff is FloatField) {
-				return ((FloatField)deff).data;
+			Field field = GetField(fieldId);
+			if (field is FloatField) {
+				return ((FloatField)field).data;
 			}
 			return 0;
 		}
 		
 		public string GetString(int fieldId)
 		{
-			Field deff = GetField(fieldId);
-			if (deff is StringField) {
-				return ((StringField)deff).data;
+			Field field = GetField(fieldId);
+			if (field is StringField) {
+				return ((StringField)field).data;
 			}
 			return String.Empty;
 		}
@@ -382,7 +382,7 @@ namespace MelbeTix.Multiplayer.Events
 				WriteInt(writer, version);
 				// Byte offset of the length field, which is rewritten after the total size is
 				// known.
-				long lenPilPos = buffer.Position;				
+				long lengthPosition = buffer.Position;				
 				WriteInt(writer, length); // Leave 2 bytes in the end as placeholder
 				WriteInt(writer, subjectId);
 				WriteInt(writer, actionId);
@@ -400,8 +400,8 @@ namespace MelbeTix.Multiplayer.Events
 				// negative value.
 				length = (short)(data.Length);
 				// The high byte first, as WriteInt puts every short on the wire.
-				data[lenPilPos++] = (byte)(length>>8);
-				data[lenPilPos++] = (byte)(length);
+				data[lengthPosition++] = (byte)(length>>8);
+				data[lengthPosition++] = (byte)(length);
 				dirty = false;
 			}
 			return data;
